@@ -60,9 +60,8 @@ namespace geonamesThreads
       }
       elapsedTicks = DateTime.Now.Ticks - ts;
 
-      // Seconds, then milliseconds; 1.5 s prints as "1.500", but 1.05 s prints as "1.50" because
-      // the milliseconds are not zero-padded.
-      Console.WriteLine("Query Count: {0}. Elapsed Query time: {1}.{2} seconds.", count, elapsedTicks / TimeSpan.TicksPerSecond, 
+      // Seconds, then milliseconds padded to three digits: 1.05 s prints as "1.050".
+      Console.WriteLine("Query Count: {0}. Elapsed Query time: {1}.{2:000} seconds.", count, elapsedTicks / TimeSpan.TicksPerSecond, 
                                                                                 (elapsedTicks % TimeSpan.TicksPerSecond) / TimeSpan.TicksPerMillisecond);
     }
   }

@@ -41,10 +41,12 @@ namespace geonamesThreads {
       FilteredElevations qualifyingElevations = FileInfo.Elevations;
       try {
         // With fileSize 10 and 3 threads, partitionSize is 4, giving starts 0, 4 and 8 before each
-        // is moved past the next newline.
+        // is moved to the first line that starts at or after it.
         ulong partitionStart = partitionSize * threadNum;
         /* every partition except the first starts after newline */
         if (partitionStart > 0) {
+          // Scans from the byte before, so a line that starts exactly at partitionStart is kept.
+          partitionStart -= 1;
           while ((partitionStart < fileSize) && (pInShifted[partitionStart] != lf)) partitionStart++;
           // Skips the newline itself; if none was found this moves past fileSize and the loop
           // below does not run.
@@ -76,12 +78,11 @@ namespace geonamesThreads {
           ulong endNext = pos;
 
           // is the elevation the column elevationColumn?
-          if (columnLocated >= elevationColumn) {
+          if (columnLocated > elevationColumn) {
 
             // The elevation field ends one byte before the next column's start (the tab). When it
-            // is the last column found, endNext - 1 is used, so the field must then be followed by
-            // one more byte before the newline.
-            ulong elevationEnd = columnLocated == elevationColumn ? endNext - 1 : ColumnStart[elevationColumn+1] - 1;
+            // is the last column found, it ends at endNext.
+            ulong elevationEnd = columnLocated == elevationColumn + 1 ? endNext : ColumnStart[elevationColumn+1] - 1;
             int elevationNumber = 0;
             // Digits only: an empty field gives 0 and any non-digit byte yields a meaningless
             // value, so only well-formed numbers are compared.
@@ -186,9 +187,8 @@ namespace geonamesThreads {
         // show results, sorted by elevation for convenient display to user
         System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
         if (display) foreach (QualifyingLocation Q in ql) { // list sorted by elevation
-            // Sized from the name column's start to the next column's start, one byte more than
-            // the name, so the decoded string may end with a zero character.
-            byte[] nor = new byte[Q.ColumnStart[nameColumn + 1] - Q.ColumnStart[nameColumn]];
+            // Sized from the name column's start to the tab before the next column's start.
+            byte[] nor = new byte[Q.ColumnStart[nameColumn + 1] - Q.ColumnStart[nameColumn] - 1];
             int j=0;
             // The name and country are read up to the next tab, so both columns must be followed
             // by another column.
