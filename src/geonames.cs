@@ -133,8 +133,9 @@ namespace geonamesThreads {
 
         if (threadPool) {
           // Use Threadpooling
-          // Make a ManualResetEvent that will be set when the last callback is invoked.
-          System.Threading.ManualResetEvent finishedEvent = new System.Threading.ManualResetEvent(false);
+          // Make a ManualResetEvent that will be set when the last callback is invoked, or at once
+          // when there are no callbacks.
+          System.Threading.ManualResetEvent finishedEvent = new System.Threading.ManualResetEvent(nThreads == 0);
           // Each callback decrements this; the one reaching 0 sets the event, so the wait returns
           // only after every partition is done.
           int remainingCallbacks = (int) nThreads;
@@ -151,6 +152,7 @@ namespace geonamesThreads {
           );
           // Join all threads here by waiting until all thread pool task callbacks are executed. Do not use Join.
           finishedEvent.WaitOne();
+          finishedEvent.Dispose();
         }
         else { // create simple threads
           /* Fork threads. Thread execution function ReadAndFilter(object o)
