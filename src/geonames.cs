@@ -33,7 +33,6 @@ namespace geonamesThreads {
         return;
       }
       uint threadNum = FileInfo.threadNumber;
-      uint tnThreads = FileInfo.nThreads;
       ulong fileSize = FileInfo.fileSize;
       ulong partitionSize = FileInfo.partitionSize;
       ulong offset = 0;
@@ -114,7 +113,6 @@ namespace geonamesThreads {
     /// prints the matches. Returns the match count, or 0 after an error.
     /// </summary>
     public static unsafe long geonamesSearch(string inFile, uint nThreads, bool threadPool, bool display) {
-      long i=0;
       long count=0;
       FileMm fileMm = null;
       try {
@@ -203,7 +201,7 @@ namespace geonamesThreads {
       }
       catch (Exception e) {
         Console.Error.WriteLine("Error. geonamesMT. {0}.", e.Message);
-        return i;  // count == 0
+        return 0;
       }
       finally {
         // Runs after the merge and printing, because results hold offsets into the mapped file.
