@@ -86,7 +86,7 @@ namespace geonamesThreads {
             // Digits only: an empty field gives 0 and any non-digit byte yields a meaningless
             // value, so only well-formed numbers are compared.
             for (offset = ColumnStart[elevationColumn]; offset < elevationEnd; offset++)
-              elevationNumber = elevationNumber * 10 + (int)(pInShifted[offset] - zero);
+              elevationNumber = elevationNumber * 10 + (pInShifted[offset] - zero);
 
             if (elevationNumber >= targetElevation) {
               // Results beyond MaxSize are not stored; the outer loop stops this partition once
@@ -235,7 +235,7 @@ namespace geonamesThreads {
         _pFile = pFile;
         // Ceiling division, so the partitions together cover the whole file: 10 bytes over 3
         // threads gives 4 each. nThreads of 0 divides by zero.
-        _partitionSize = (fileSize + (ulong)(nThreads - 1u)) / (ulong)nThreads;
+        _partitionSize = (fileSize + (nThreads - 1u)) / nThreads;
         _filteredElevations = new FilteredElevations(MAX_FILTERED_ELEVATION);
       }
       public ulong fileSize {get { return _fileSize; }}
