@@ -188,12 +188,12 @@ namespace geonamesThreads {
         System.Text.Encoding utf8 = System.Text.Encoding.UTF8;
         if (display) foreach (QualifyingLocation Q in ql) { // list sorted by elevation
             // Sized from the name column's start to the tab before the next column's start.
-            byte[] nor = new byte[Q.ColumnStart[nameColumn + 1] - Q.ColumnStart[nameColumn] - 1];
+            byte[] nameBytes = new byte[Q.ColumnStart[nameColumn + 1] - Q.ColumnStart[nameColumn] - 1];
             int j=0;
             // The name and country are read up to the next tab, so both columns must be followed
             // by another column.
-            for (ulong name = Q.ColumnStart[nameColumn]; pIn[name] != tab; name++) nor[j++] = pIn[name];
-            Console.Write("{0} ({1}m) - located in ", utf8.GetString(nor), Q.Elevation);
+            for (ulong name = Q.ColumnStart[nameColumn]; pIn[name] != tab; name++) nameBytes[j++] = pIn[name];
+            Console.Write("{0} ({1}m) - located in ", utf8.GetString(nameBytes), Q.Elevation);
             for (ulong country = Q.ColumnStart[countryColumn]; pIn[country] != tab; country++)
               Console.Write("{0}", (char)(pIn[country]));
             Console.WriteLine();
